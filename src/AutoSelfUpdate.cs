@@ -226,7 +226,7 @@ namespace OMS_AutoSelfUpdate
             if (statusForm.InvokeRequired)
             {
                 MethodInvoker del = new MethodInvoker(CloseStatusForm);
-                this.BeginInvoke(del);
+                statusForm.BeginInvoke(del);
             }
             else
             {
