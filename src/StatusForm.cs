@@ -192,6 +192,9 @@ namespace OMS_AutoSelfUpdate
 
         private void btnCancel_Click(object sender, System.EventArgs e)
         {
+            // 다운로드를 멈춘 뒤 취소를 알림
+            threadSelfDownload.Abort();
+            threadSelfDownload.Join();
             OnSend(false);
         }
 
@@ -341,6 +344,10 @@ namespace OMS_AutoSelfUpdate
 
                 OnSend(true);
                 this.Close();
+            }
+            catch (ThreadAbortException)
+            {
+                // 사용자 취소 (btnCancel_Click)
             }
             catch (Exception ex)
             {
