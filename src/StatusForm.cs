@@ -264,8 +264,9 @@ namespace OMS_AutoSelfUpdate
 
         private void SetStatus(int currCount, int totalCount, long currSize, long currSizeForThisFile, long totalSize, long currFileSize, string currFileName)
         {
-            int totalPercentage = (int)(100 * currSize / totalSize);
-            int currPercentage = (int)(100 * currSizeForThisFile / currFileSize);
+            // 서버가 크기를 알려주지 않은 파일(ContentLength -1)은 0%, 100%를 넘지 않음
+            int totalPercentage = (totalSize > 0) ? (int)Math.Min(100, 100 * currSize / totalSize) : 0;
+            int currPercentage = (currFileSize > 0) ? (int)Math.Min(100, 100 * currSizeForThisFile / currFileSize) : 0;
 
             SetLabelFile(string.Format("{0} 파일 다운로드중. {1}% 완료", currFileName, currPercentage));
             SetLabelTotal(string.Format("전체 {0}% 완료. ({1}/{2}개 진행중) {3}/{4} KByte", totalPercentage, currCount, totalCount, currSize, totalSize));
