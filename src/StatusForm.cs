@@ -305,37 +305,36 @@ namespace OMS_AutoSelfUpdate
                 for (int i = 0; i < downloadList.Length; i++)
                 {
                     WebRequest req = WebRequest.Create(autoUpdatePath + "/" + downloadList[i]);
-                    WebResponse resp = req.GetResponse();
-                    
-                    Stream stream = resp.GetResponseStream();
-
+                    using (WebResponse resp = req.GetResponse())
+                    using (Stream stream = resp.GetResponseStream())
                     // 각각의 파일을 다운받음
-                    FileStream file = new FileStream(GetLocalFilePath(localPath, downloadList[i]), FileMode.Create);
-
-                    byte[] buffer = new byte[1024];
-                    long currSizeForThisFile = 0;
-                    
-                    while (true)
+                    using (FileStream file = new FileStream(GetLocalFilePath(localPath, downloadList[i]), FileMode.Create))
                     {
-                        int n = stream.Read(buffer, 0, 1024);
-
-                        if (n > 0)
+                        byte[] buffer = new byte[1024];
+                        long currSizeForThisFile = 0;
+                    
+                        while (true)
                         {
-                            file.Write(buffer, 0, n);
+                            int n = stream.Read(buffer, 0, 1024);
 
-                            currSize += n;
-                            currSizeForThisFile += n;
+                            if (n > 0)
+                            {
+                                file.Write(buffer, 0, n);
+
+                                currSize += n;
+                                currSizeForThisFile += n;
                             
-                            SetStatus(i + 1, downloadList.Length, currSize, currSizeForThisFile, GetAllFileSize(), fileSizeList[i], downloadList[i]);
-                        }
-                        else
-                        {
-                            file.Close();
-                            stream.Close();
-                            resp.Close();
+                                SetStatus(i + 1, downloadList.Length, currSize, currSizeForThisFile, GetAllFileSize(), fileSizeList[i], downloadList[i]);
+                            }
+                            else
+                            {
+                                file.Close();
+                                stream.Close();
+                                resp.Close();
 
-                            Thread.Sleep(50);
-                            break;
+                                Thread.Sleep(50);
+                                break;
+                            }
                         }
                     }
                 }
