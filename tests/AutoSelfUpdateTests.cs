@@ -9,7 +9,7 @@ using Xunit;
 
 // Runs the built program as a user does: a copy of its build output in a temporary folder, its
 // config pointed at stubs/UpdateServer on a free loopback port, under $DISPLAY, keys sent with xdotool.
-public class JobTests : IDisposable
+public class AutoSelfUpdateTests : IDisposable
 {
 	static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
 	static readonly string Root = Path.GetFullPath(Path.Combine(Bin, "../../../../"));
@@ -29,7 +29,7 @@ public class JobTests : IDisposable
 		return Path.Combine(Root + project + Tail, file);
 	}
 
-	public JobTests()
+	public AutoSelfUpdateTests()
 	{
 		prog = Path.Combine(work, "prog");
 		files = Path.Combine(work, "files");
