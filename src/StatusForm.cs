@@ -7,7 +7,6 @@ using System.IO;
 using System.Net;
 using OMS_AutoSelfUpdate.iTEC21OMS_AutoUpdate;
 using System.Threading;
-using System.Runtime.CompilerServices;
 
 namespace OMS_AutoSelfUpdate
 {
@@ -38,21 +37,13 @@ namespace OMS_AutoSelfUpdate
 
         public delegate void statusFormCloseHandler(bool m_closeBit);
 
-        private statusFormCloseHandler statusFormCloseEvent;
-
-        public event statusFormCloseHandler statusFormClose
-        {
-            [MethodImplAttribute(MethodImplOptions.Synchronized)]
-            add { statusFormCloseEvent += value; }
-            [MethodImplAttribute(MethodImplOptions.Synchronized)]
-            remove { statusFormCloseEvent -= value; }
-        }
+        public event statusFormCloseHandler statusFormClose;
 
         public virtual void OnSend(bool m_closeBit)
         {
-            if (statusFormCloseEvent != null)
+            if (statusFormClose != null)
             {
-                statusFormCloseEvent(m_closeBit);
+                statusFormClose(m_closeBit);
             }
         }
 
