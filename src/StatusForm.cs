@@ -306,7 +306,7 @@ namespace OMS_AutoSelfUpdate
                     
                         while (true)
                         {
-                            int n = stream.Read(buffer, 0, 1024);
+                            int n = stream.Read(buffer, 0, buffer.Length);
 
                             if (n > 0)
                             {
